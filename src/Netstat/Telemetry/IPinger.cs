@@ -1,0 +1,9 @@
+namespace Netstat.Telemetry
+{
+    internal interface IPinger
+    {
+        public static bool IsDesynced { get; }
+
+        public static float Ping { get; }
+    }
+}
