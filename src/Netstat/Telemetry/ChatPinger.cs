@@ -72,7 +72,7 @@ namespace Netstat.Telemetry
             // Make sure the chat manager is in the correct mode:
             manager.m_sendChatMessage.m_channelType = SNet_ChannelType.SessionOrderCritical;
 
-            if ((Config.ConfigMgr.PingerType != NetstatAPI.PingerTypeEnum.Automatic ||
+            if ((Config.ConfigMgr.PingerType != NetstatAPI.PingerTypeEnum.Hybrid ||
                 GameStateManager.CurrentStateName == eGameStateName.InLevel) &&
                 Config.ConfigMgr.PingerType != NetstatAPI.PingerTypeEnum.Chat)
                 return;

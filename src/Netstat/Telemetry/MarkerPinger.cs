@@ -87,7 +87,7 @@ namespace Netstat.Telemetry
 
         private void Update()
         {
-            if ((Config.ConfigMgr.PingerType != NetstatAPI.PingerTypeEnum.Automatic ||
+            if ((Config.ConfigMgr.PingerType != NetstatAPI.PingerTypeEnum.Hybrid ||
                 GameStateManager.CurrentStateName != eGameStateName.InLevel) &&
                 Config.ConfigMgr.PingerType != NetstatAPI.PingerTypeEnum.Marker)
                 return;

@@ -4,6 +4,7 @@ using System.Linq;
 using Graphlib;
 using Graphlib.UI;
 using Netstat.Config;
+using SNetwork;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,0 +1,10 @@
+namespace Netstat.Telemetry
+{
+    public struct PingInfo
+    {
+        public uint SeqNumber;
+        public float SendTime;
+        public float RecvTime;
+        public bool Ackd;
+    }
+}
