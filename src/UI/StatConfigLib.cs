@@ -168,16 +168,16 @@ public static class StatSourceLib
 
     public static readonly StatGraph.DataSource[] WRxChannelsShort = Array.ConvertAll((SNet_ChannelType[])Enum.GetValues(typeof(SNet_ChannelType)), value => new StatGraph.DataSource()
     {
-        Label = $"Tx {SteamP2P.SNetChannelType2StrShort(value)}",
-        ValueProvider = () => NetstatAPI.Channels[(int)value].BytesSent
+        Label = $"Rx {SteamP2P.SNetChannelType2StrShort(value)}",
+        ValueProvider = () => NetstatAPI.Channels[(int)value].BytesReceived
     });
 
 
 
     public static readonly StatGraph.DataSource[] WTxChannelsShort = Array.ConvertAll((SNet_ChannelType[])Enum.GetValues(typeof(SNet_ChannelType)), value => new StatGraph.DataSource()
     {
-        Label = $"Rx {SteamP2P.SNetChannelType2StrShort(value)}",
-        ValueProvider = () => NetstatAPI.Channels[(int)value].BytesReceived
+        Label = $"Tx {SteamP2P.SNetChannelType2StrShort(value)}",
+        ValueProvider = () => NetstatAPI.Channels[(int)value].BytesSent
     });
 
     public static readonly StatGraph.DataSource[] WCSTT = { CTT, STT };
