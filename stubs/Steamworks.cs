@@ -15,7 +15,7 @@ namespace Steamworks
         public CSteamID(ulong id) => m_SteamID = id;
     }
 
-    public enum EP2PSend { k_EP2PSendUnreliable, k_EP2PSendUnreliableNoDelay, k_EP2PSendReliable, k_EP2PSendReliableWithBuffering }
+    public enum EP2PSend { k_EP2PSendReliable = 2 }
 
     public struct P2PSessionState_t
     {
