@@ -82,8 +82,6 @@ namespace BepInEx.Configuration
             _value = value;
         }
 
-        public event EventHandler? SettingChanged;
-
         public T Value
         {
             get => _value;
@@ -93,8 +91,7 @@ namespace BepInEx.Configuration
                     return;
                 _value = value;
                 _file.Save();
-                SettingChanged?.Invoke(this, EventArgs.Empty);
-                _file.OnSettingChanged(this);
+                _file.OnSettingChanged();
             }
         }
 
@@ -148,7 +145,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry) => SettingChanged?.Invoke(this, EventArgs.Empty);
+        internal void OnSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
 
         public void Save()
         {

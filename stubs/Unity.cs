@@ -97,7 +97,7 @@ namespace UnityEngine
         public Vector2 anchorMin, anchorMax, pivot, sizeDelta, anchoredPosition;
         public Vector3 anchoredPosition3D
         {
-            get => anchoredPosition.Extend3();
+            get => new(anchoredPosition.x, anchoredPosition.y, 0);
             set => anchoredPosition = new Vector2(value.x, value.y);
         }
     }
@@ -106,7 +106,6 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        internal Vector3 Extend3() => new(x, y, 0);
     }
 
     public struct Vector3
