@@ -5,18 +5,18 @@ namespace Netstat;
 
 internal static class Logger
 {
-    private static ManualLogSource _mLogSource;
+    private static ManualLogSource _logSource;
 
-    public static bool Ready => _mLogSource != null;
+    public static bool Ready => _logSource != null;
 
     public static void Setup()
     {
-        _mLogSource = BepInEx.Logging.Logger.CreateLogSource(Plugin.GUID);
+        _logSource = BepInEx.Logging.Logger.CreateLogSource(Plugin.GUID);
     }
 
     public static void SetupFromInit(ManualLogSource logSource)
     {
-        _mLogSource = logSource;
+        _logSource = logSource;
     }
 
     static string Format(object data) => data.ToString();
@@ -24,26 +24,26 @@ internal static class Logger
     public static void Debug(object msg)
     {
         if (ConfigMgr.Debug)
-            _mLogSource.LogInfo($" [DEBUG] {Format(msg)}");
+            _logSource.LogInfo($" [DEBUG] {Format(msg)}");
     }
 
     public static void Debug(string fmt, params object[] args)
     {
         if (ConfigMgr.Debug)
-            _mLogSource.LogInfo($"[DEBUG] {Format(string.Format(fmt, args))}");
+            _logSource.LogInfo($"[DEBUG] {Format(string.Format(fmt, args))}");
         else
-            _mLogSource.LogDebug($"{Format(string.Format(fmt, args))}");
+            _logSource.LogDebug($"{Format(string.Format(fmt, args))}");
     }
 
-    public static void Info(object msg) => _mLogSource.LogInfo($"{Format(msg)}");
-    public static void Info(string fmt, params object[] args) => _mLogSource.LogInfo($"{Format(string.Format(fmt, args))}");
+    public static void Info(object msg) => _logSource.LogInfo($"{Format(msg)}");
+    public static void Info(string fmt, params object[] args) => _logSource.LogInfo($"{Format(string.Format(fmt, args))}");
 
-    public static void Warn(object msg) => _mLogSource.LogWarning($"{Format(msg)}");
-    public static void Warn(string fmt, params object[] args) => _mLogSource.LogWarning($"{Format(string.Format(fmt, args))}");
+    public static void Warn(object msg) => _logSource.LogWarning($"{Format(msg)}");
+    public static void Warn(string fmt, params object[] args) => _logSource.LogWarning($"{Format(string.Format(fmt, args))}");
 
-    public static void Error(object msg) => _mLogSource.LogError($"{Format(msg)}");
-    public static void Error(string fmt, params object[] args) => _mLogSource.LogError($"{Format(string.Format(fmt, args))}");
+    public static void Error(object msg) => _logSource.LogError($"{Format(msg)}");
+    public static void Error(string fmt, params object[] args) => _logSource.LogError($"{Format(string.Format(fmt, args))}");
 
-    public static void Fatal(object msg) => _mLogSource.LogFatal($"{Format(msg)}");
-    public static void Fatal(string fmt, params object[] args) => _mLogSource.LogFatal($"{Format(string.Format(fmt, args))}");
+    public static void Fatal(object msg) => _logSource.LogFatal($"{Format(msg)}");
+    public static void Fatal(string fmt, params object[] args) => _logSource.LogFatal($"{Format(string.Format(fmt, args))}");
 }
