@@ -19,7 +19,7 @@ namespace Netstat.UI
         public Vector2 AnchorOffset => ConfigMgr.UIAnchorOffset;
 
         public readonly Vector2 Pivot = new Vector2(0.5f, 0.5f); // ui goes outwards
-        public Vector2 Size { get; set; } = new Vector2(GraphSize.x, 100);
+        public Vector2 Size { get; set; } = GraphSize;
 
         public bool Active => ConfigMgr.EnableGraphs;
 
@@ -133,7 +133,7 @@ namespace Netstat.UI
 
         private void CreateUI()
         {
-            _uiRoot = new GameObject("food.quarafen.gtfo.Netstat.UI");
+            _uiRoot = new GameObject($"{Plugin.GUID}.UI");
             _graphLayerTrans = _uiRoot.AddComponent<RectTransform>();
             _graphLayerTrans.SetParent(gameObject.transform);
 
