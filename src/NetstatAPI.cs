@@ -1,5 +1,4 @@
 using Netstat.Telemetry;
-using SNetwork;
 using System;
 
 namespace Netstat;

@@ -405,8 +405,3 @@ namespace SNetwork
         }
     }
 }
-
-namespace GameData
-{
-    public static class GameDataInit { }
-}

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine, UnityEngine.UI, UnityEngine.Events, UnityEngine.Pool)
+// Stand-in for the Unity engine (UnityEngine, UnityEngine.UI)
 // as GTFO runs it under IL2CPP: game objects, components and behaviours, the clock, key input and
 // the layout fields that Netstat sets. Nothing is rendered. Engine.Frame is the engine's frame.
 using System;
@@ -182,16 +182,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution;
         public float matchWidthOrHeight;
     }
-}
-
-namespace UnityEngine.Events
-{
-    public delegate void UnityAction();
-}
-
-namespace UnityEngine.Pool
-{
-    public static class ListPool<T> { }
 }
 
 namespace TMPro

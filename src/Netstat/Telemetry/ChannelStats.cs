@@ -1,8 +1,3 @@
-using GameData;
-using Player;
-using SNetwork;
-using UnityEngine;
-
 namespace Netstat.Telemetry
 {
     public struct ChannelStats

@@ -1,8 +1,6 @@
 using HarmonyLib;
 using SNetwork;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.Pool;
 
 // WARN: This is a pretty hacky solution to ping (through abuse of internal GTFO mechanics & designed not to be used for practical purposes)
 //       It was only designed for display purposes. As such, certain aspects of the code are suboptimal

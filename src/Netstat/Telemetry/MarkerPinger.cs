@@ -2,8 +2,6 @@ using System;
 using HarmonyLib;
 using SNetwork;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.Pool;
 
 namespace Netstat.Telemetry
 {

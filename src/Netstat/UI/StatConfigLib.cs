@@ -2,7 +2,6 @@ using Graphlib;
 using Netstat.Telemetry;
 using SNetwork;
 using System;
-using UnityEngine;
 using static Netstat.UI.StatSourceLib;
 
 namespace Netstat.UI;
